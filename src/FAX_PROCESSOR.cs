@@ -47,7 +47,7 @@ namespace TalriVia
                 log.write(UM_FAX_LOG_TYPE.General, "Started");
                 UM_FAX_LOG_FILE.write_event_log("Started", EventLogEntryType.Information);
 
-                updater = new HTTP_UPDATER();
+                updater = new HTTP_UPDATER(cfg.cfg_node);
                 shutdown = new ManualResetEvent(false);
                 thread = new Thread(main_thread_ep, 128 * 1024);
                 thread.Start();
@@ -944,7 +944,7 @@ namespace TalriVia
                     }
                 }
             }
-            catch (SmtpFailedRecipientsException sfreex)
+            catch (SmtpFailedRecipientException sfreex)
             {
                 args.smtp_error_str = sfreex.Message;
                 args.smtp_status = FAX_PROCESSOR.SEND_EMAIL_ARGS.SMTP_STATUS.RecipientError;

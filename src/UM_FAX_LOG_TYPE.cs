@@ -1,0 +1,10 @@
+namespace TalriVia
+{
+    public enum UM_FAX_LOG_TYPE
+    {
+        General,
+        Debug,
+        Error,
+        ReceiveCompleted
+    }
+}
