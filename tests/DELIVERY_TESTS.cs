@@ -20,6 +20,13 @@ namespace TalriVia
             return mail.Replace("=\r\n", "").Replace("\r\n ", " ");  // soft line breaks, folded headers
         }
 
+        static void run_until_delivered(CONNECTOR_RUN run)
+        {
+            run.start();
+            CONNECTOR_RUN.wait_for(() => run.log().Contains("ReceiveCompleted"), 30, "the delivery");
+            run.stop();
+        }
+
         [Fact]
         public void delivers_fax_to_exchange_recipient_with_partner_headers()
         {
@@ -27,9 +34,7 @@ namespace TalriVia
             {
                 run.fax("received", 1, "CPS_SENDER_NAME=+15550100;CPS_PAGE_COUNT=2;CPS_COMPLETION_CODE=0;CPS_TIME=42;CPS_BIT_RATE=14400", "II*fax", info("ann@example.com", "ctx-42"));
                 run.start_mail_server(mailboxes);
-                run.start();
-                CONNECTOR_RUN.wait_for(() => run.log().Contains("ReceiveCompleted"), 30, "the delivery");
-                run.stop();
+                run_until_delivered(run);
 
                 string mail = run.mails().Single();
                 Assert.Contains("\r\nTo: ann@example.com\r\n", mail);
@@ -84,9 +89,7 @@ namespace TalriVia
                 run.config("<Subject>Incoming fax</Subject>");
                 run.fax("received", 1, "CPS_SENDER_NAME=+15550101;CPS_STATION=Sales;CPS_PAGE_COUNT=3;CPS_COMPLETION_CODE=0", "II*");
                 run.start_mail_server(mailboxes);
-                run.start();
-                CONNECTOR_RUN.wait_for(() => run.log().Contains("ReceiveCompleted"), 30, "the delivery");
-                run.stop();
+                run_until_delivered(run);
 
                 string mail = unfolded(run.mails().Single());
                 Assert.Contains("\r\nTo: admin@example.com\r\n", mail);
@@ -108,9 +111,7 @@ namespace TalriVia
             {
                 run.fax("received", 1, "CPS_SENDER_NAME=+15550102;CPS_PAGE_COUNT=1;CPS_COMPLETION_CODE=0", "II*", info("bob@example.com", "ctx-43"));
                 run.start_mail_server(mailboxes);
-                run.start();
-                CONNECTOR_RUN.wait_for(() => run.log().Contains("ReceiveCompleted"), 30, "the delivery");
-                run.stop();
+                run_until_delivered(run);
 
                 string mail = unfolded(run.mails().Single());
                 Assert.Contains("\r\nTo: admin@example.com\r\n", mail);
@@ -146,9 +147,7 @@ namespace TalriVia
                 run.config(credentials);
                 run.fax("received", 1, "CPS_PAGE_COUNT=1;CPS_COMPLETION_CODE=0", "II*", info("ann@example.com", "ctx-45"));
                 run.start_mail_server(mailboxes, "fax", "faxpass");
-                run.start();
-                CONNECTOR_RUN.wait_for(() => run.log().Contains("ReceiveCompleted"), 30, "the delivery");
-                run.stop();
+                run_until_delivered(run);
                 Assert.Single(run.mails());
             }
 
