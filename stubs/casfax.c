@@ -156,9 +156,10 @@ static const char *delete_fax(casfax *inst, taglist *request)
 {
     static const char *extensions[] = { "txt", "tif", "info" };
     char path[PATH_MAX + 32];
+    long handle = get_number(request, CPS_MESSAGE_HANDLE, 0);
     for (int i = 0; i < 3; i++)
     {
-        snprintf(path, sizeof path, "%s/received/%ld.%s", inst->spool, get_number(request, CPS_MESSAGE_HANDLE, 0), extensions[i]);
+        snprintf(path, sizeof path, "%s/received/%ld.%s", inst->spool, handle, extensions[i]);
         unlink(path);
     }
     return NULL;
