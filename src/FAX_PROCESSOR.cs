@@ -568,8 +568,7 @@ namespace TalriVia
                                         reader.Close();
                                     }
 
-                                    SmtpClient smtpClient = cfg.get_SmtpClient();
-
+                                    using (SmtpClient smtpClient = cfg.get_SmtpClient())
                                     using (MailMessage email_args = new MailMessage(cfg.FullFrom, cfg.FromAddress))
                                     {
                                         email_args.Subject = string.IsNullOrEmpty(subject)
@@ -703,8 +702,8 @@ namespace TalriVia
                             {
                                 comma_append(ref processing_error_str, email_args.smtp_error_str);
                                 log_receive_completed(ref fax, ref email_args, processing_error_str, false);
-                                sleep_count = 20;  //longer on fatal errors
-                                continue;
+                                sleep_count = 20;  //longer on fatal errors, and the other faxes wait for that pass
+                                break;
                             }
                         }
 
@@ -824,7 +823,7 @@ namespace TalriVia
             }
 
             XmlDoc.AddAttribute(receive_completed_node, "PageCount", msg.page_count.ToString());
-            XmlDoc.AddAttribute(receive_completed_node, "RemoteCSID", msg.receiver_csid != null ? msg.receiver_csid : string.Empty);
+            XmlDoc.AddAttribute(receive_completed_node, "RemoteCSID", msg.sender_csid != null ? msg.sender_csid : string.Empty);
             XmlDoc.AddAttribute(receive_completed_node, "CallerId", msg.sender_name != null ? msg.sender_name : string.Empty);
             XmlDoc.AddAttribute(receive_completed_node, "Duration", new TimeSpan(0, 0, msg.connect_seconds).ToString());
             XmlDoc.AddAttribute(receive_completed_node, "Speed", msg.connect_speed.ToString());
@@ -869,8 +868,7 @@ namespace TalriVia
 
             try
             {
-                SmtpClient smtpClient = cfg.get_SmtpClient();
-
+                using (SmtpClient smtpClient = cfg.get_SmtpClient())
                 using (MailMessage message = new MailMessage(cfg.FullFrom, args.exi.recipient_address))
                 {
                     if (args.send_partner_headers)
