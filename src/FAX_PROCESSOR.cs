@@ -502,10 +502,10 @@ namespace TalriVia
         {
             int sleep_count = 0;
             int pulse_count = 0;
-            List<int> waiting_recipt_handles = new List<int>();
+            List<int> waiting_receipt_handles = new List<int>();
 
             FAX_MSG_LIST receiving_fax_list = new FAX_MSG_LIST(log, FAX_MSG_LIST.Q_TYPE.RECEIVING);
-            FAX_MSG_LIST recieved_fax_list = new FAX_MSG_LIST(log, FAX_MSG_LIST.Q_TYPE.RECEIVED);
+            FAX_MSG_LIST received_fax_list = new FAX_MSG_LIST(log, FAX_MSG_LIST.Q_TYPE.RECEIVED);
 
             while (true)
             {
@@ -522,7 +522,7 @@ namespace TalriVia
                     {
                         receipt_handles.Add(receiving_fax_list.current_msg_handle);
 
-                        if (!waiting_recipt_handles.Contains(
+                        if (!waiting_receipt_handles.Contains(
                             receiving_fax_list.current_msg_handle))
                         {
                             log.write(UM_FAX_LOG_TYPE.General,
@@ -530,7 +530,7 @@ namespace TalriVia
                                 receiving_fax_tl, (int)(CPS_TAG.CPS_SENDER_NAME), 0)));
                         }
                     }
-                    waiting_recipt_handles = receipt_handles;
+                    waiting_receipt_handles = receipt_handles;
                     //log receiving activity end
 
                     if (sleep_count-- > 0) { continue; }
@@ -603,18 +603,18 @@ namespace TalriVia
                     }
 
                     //send email messages to mail server for any receive completed messages
-                    foreach (CASTAGLIST received_fax_tl in recieved_fax_list)
+                    foreach (CASTAGLIST received_fax_tl in received_fax_list)
                     {
                         SEND_EMAIL_ARGS email_args = new SEND_EMAIL_ARGS();
-                        RECEIVED_FAX fax = new RECEIVED_FAX(received_fax_tl, recieved_fax_list.current_msg_handle);
+                        RECEIVED_FAX fax = new RECEIVED_FAX(received_fax_tl, received_fax_list.current_msg_handle);
                         string processing_error_str = String.Empty;
 
                         //retrieve extended_message_info fields
                         try
                         {
-                            if (!this.get_exchange_info(recieved_fax_list.current_msg_handle, out email_args.exi))
+                            if (!this.get_exchange_info(received_fax_list.current_msg_handle, out email_args.exi))
                             {
-                                log.write(UM_FAX_LOG_TYPE.Error, processing_error_str = "Received fax [" + recieved_fax_list.current_msg_handle + "] has no extended message info", "Message: \r\n" + CAS.DumpTagListToString(received_fax_tl));
+                                log.write(UM_FAX_LOG_TYPE.Error, processing_error_str = "Received fax [" + received_fax_list.current_msg_handle + "] has no extended message info", "Message: \r\n" + CAS.DumpTagListToString(received_fax_tl));
                             }
 
                             if ((email_args.fax_pages = CAS.GetTagNumber(received_fax_tl, (int)(CPS_TAG.CPS_PAGE_COUNT), 0, 0)) > 0)
@@ -753,10 +753,10 @@ namespace TalriVia
                             // delete message from driver received queue
                             CASTAGLIST cas_deletefaxmessage_tl = CAS.New();
                             CAS.AddTag(cas_deletefaxmessage_tl, (int)(CPS_TAG.CPS_COMMAND_DELETEFAXMESSAGE));
-                            CAS.AddTag(cas_deletefaxmessage_tl, (int)(CPS_TAG.CPS_MESSAGE_HANDLE), recieved_fax_list.current_msg_handle);
+                            CAS.AddTag(cas_deletefaxmessage_tl, (int)(CPS_TAG.CPS_MESSAGE_HANDLE), received_fax_list.current_msg_handle);
                             CAS.Delete(CASFAX.ProcessTaglist(cas_deletefaxmessage_tl));
 
-                            log.write(UM_FAX_LOG_TYPE.Debug, "Delete message [" + recieved_fax_list.current_msg_handle + "] from fax driver");
+                            log.write(UM_FAX_LOG_TYPE.Debug, "Delete message [" + received_fax_list.current_msg_handle + "] from fax driver");
                         }
 
                     }
