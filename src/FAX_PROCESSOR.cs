@@ -321,7 +321,7 @@ namespace TalriVia
 
                     this.EnableSsl = get_xml_node_bool(cfg_node, "EnableSsl", false);
                     this.UserName = get_xml_node_str(cfg_node, "UserName");
-                    this.UserPassword = this.check_for_null(get_xml_node_str(cfg_node, "UserPassword"), false);
+                    this.UserPassword = this.decrypt_password(get_xml_node_str(cfg_node, "UserPassword"), false);
                     this.UserDomain = get_xml_node_str(cfg_node, "UserDomain");
                     this.LogLevel = Utils.GetElementText(cfg_node, "LogLevel");
                     if (string.IsNullOrEmpty(LogLevel))
@@ -394,7 +394,7 @@ namespace TalriVia
                 return default_value;
             }
 
-            private string check_for_null(string str, bool null_ok)  //decrypt it, not check it
+            private string decrypt_password(string str, bool null_ok)
             {
                 byte x = 126;
 
@@ -432,11 +432,11 @@ namespace TalriVia
                 {
                     try
                     {
-                        XmlDocument XmlDoc = new XmlDocument();
-                        XmlDoc.PreserveWhitespace = false;
-                        XmlDoc.Load(filename);
+                        XmlDocument cfg_doc = new XmlDocument();
+                        cfg_doc.PreserveWhitespace = false;
+                        cfg_doc.Load(filename);
 
-                        cfg_node = XmlDoc.DocumentElement.SelectSingleNode(FaxConnectorForExchangeUM_node_name);
+                        cfg_node = cfg_doc.DocumentElement.SelectSingleNode(FaxConnectorForExchangeUM_node_name);
                         if (cfg_node == null)
                         {
                             error = new FB_ERROR(UM_FAX_PROCESSOR_MSG_CLASS.UmConfigMissingNode, new object[] { FaxConnectorForExchangeUM_node_name, filename });
