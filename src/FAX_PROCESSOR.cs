@@ -569,19 +569,19 @@ namespace TalriVia
                                     }
 
                                     using (SmtpClient smtpClient = cfg.get_SmtpClient())
-                                    using (MailMessage email_args = new MailMessage(cfg.FullFrom, cfg.FromAddress))
+                                    using (MailMessage message = new MailMessage(cfg.FullFrom, cfg.FromAddress))
                                     {
-                                        email_args.Subject = string.IsNullOrEmpty(subject)
+                                        message.Subject = string.IsNullOrEmpty(subject)
                                             ? file
                                             : subject;
                                         if (!string.IsNullOrEmpty(body))
                                         {
-                                            email_args.IsBodyHtml = (is_html != null && is_html == "1");
-                                            email_args.Body = body;
+                                            message.IsBodyHtml = (is_html != null && is_html == "1");
+                                            message.Body = body;
                                         }
 
-                                        log.write(UM_FAX_LOG_TYPE.General, "Send SMTP message '" + email_args.Subject + "' to " + cfg.FromAddress);
-                                        smtpClient.Send(email_args);
+                                        log.write(UM_FAX_LOG_TYPE.General, "Send SMTP message '" + message.Subject + "' to " + cfg.FromAddress);
+                                        smtpClient.Send(message);
                                     }
                                 }
                             }
@@ -634,7 +634,7 @@ namespace TalriVia
                                     {
                                         email_args.fax_filename = null;
                                         email_args.partner_status = SEND_EMAIL_ARGS.PARTNER_STATUS.INTERNAL_ERROR;
-                                        email_args.internal_error_str = processing_error_str = (("Invalid CURRENT_FILESPEC"));
+                                        email_args.internal_error_str = processing_error_str = "Invalid CURRENT_FILESPEC";
                                     }
                                 }
                             }
